@@ -10,8 +10,6 @@ using Xamarin;
 using Android.App;
 using Xamarin.Forms;
 using System.Net.Sockets;
-using Android.Provider;
-using Plugin.Settings;
 using System.Net.Http;
 using System.Security.Cryptography;
 

@@ -17,6 +17,20 @@ namespace Ixlerex.Droid
 		{
 		}
 
+		public partial class Drawable
+		{
+			// aapt resource value: 0x7f020000
+			public const int icon = 2130837504;
+			static Drawable()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Drawable()
+			{
+			}
+		}
+		
 		public partial class Styleable
 		{
 			public static int[] ActionBar = new int[] { 2130903089, 2130903090, 2130903091, 2130903201, 2130903202, 2130903203, 2130903204, 2130903205, 2130903206, 2130903220, 2130903225, 2130903226, 2130903245, 2130903289, 2130903294, 2130903299, 2130903300, 2130903302, 2130903314, 2130903324, 2130903363, 2130903391, 2130903408, 2130903412, 2130903413, 2130903461, 2130903464, 2130903534, 2130903544 };
