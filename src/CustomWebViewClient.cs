@@ -94,16 +94,16 @@ namespace Ixlerex.Droid
                     return;
                 }
                 else if ((int)Android.OS.Build.VERSION.SdkInt >= 21 && (view.Context.GetSystemService(Android.Content.Context.WifiService) as Android.Net.Wifi.WifiManager)?.ConnectionInfo?.Frequency >= 2500)
-                    formsWebView.Source = url + "?ssid=" + ssid + "&unsupported=true";
+                    formsWebView.Source = url + "?ssid=" + Uri.EscapeDataString(ssid) + "&unsupported=true";
                 else
-                    formsWebView.Source = url + "?ssid=" + ssid;
+                    formsWebView.Source = url + "?ssid=" + Uri.EscapeDataString(ssid);
                 return;
             }
             else if (url.Contains("/smart-config-waiting") && url.Contains("password="))
             {
                 var ssid = (view.Context.GetSystemService(Android.Content.Context.WifiService) as Android.Net.Wifi.WifiManager)?.ConnectionInfo?.SSID?.Replace("\"", string.Empty)?.Trim();
                 var bssid = (view.Context.GetSystemService(Android.Content.Context.WifiService) as Android.Net.Wifi.WifiManager)?.ConnectionInfo?.BSSID;
-                var password = url.Substring(url.IndexOf("password=") + 9, url.Length - url.IndexOf("password=") - 9);
+                var password = Uri.UnescapeDataString(url.Substring(url.IndexOf("password=") + 9, url.Length - url.IndexOf("password=") - 9));
 
                 System.Threading.Tasks.Task.Run(() =>
                 {
@@ -290,7 +290,7 @@ namespace Ixlerex.Droid
             {
                 try
                 {
-                    string topic = HttpUtility.ParseQueryString((new Uri(url.ToLower()).Query)).Get("topic");
+                    string topic = HttpUtility.ParseQueryString((new Uri(url).Query)).Get("topic");
                     if (!string.IsNullOrWhiteSpace(topic.Trim()))
                         CrossFirebasePushNotification.Current.Subscribe(topic.Trim());
                 }
@@ -300,7 +300,7 @@ namespace Ixlerex.Droid
             {
                 try
                 {
-                    string topic = HttpUtility.ParseQueryString((new Uri(url.ToLower()).Query)).Get("topic");
+                    string topic = HttpUtility.ParseQueryString((new Uri(url).Query)).Get("topic");
                     if (!string.IsNullOrWhiteSpace(topic.Trim()))
                         CrossFirebasePushNotification.Current.Unsubscribe(topic.Trim());
                 }

@@ -51,7 +51,7 @@ namespace Ixlerex.Droid
         void LoadSsidUrl()
         {
             var ssid = (GetSystemService(WifiService) as Android.Net.Wifi.WifiManager)?.ConnectionInfo?.SSID?.Trim()?.Replace("\"", string.Empty);
-            MyApp.webView.Source = ssidUrl + (ssid == "<unknown ssid>" ? string.Empty : ssid);
+            MyApp.webView.Source = ssidUrl + (ssid == null || ssid == "<unknown ssid>" ? string.Empty : System.Uri.EscapeDataString(ssid));
         }
     }
 }

@@ -12,6 +12,7 @@ using Xamarin.Forms;
 using System.Net.Sockets;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 
 namespace Ixlerex.Droid
 {
@@ -48,10 +49,10 @@ namespace Ixlerex.Droid
                     // marshalled there.
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        // A prefix match: if the current page's address begins with the link, for
-                        // example the link plus a query string, the page reloads in place instead
-                        // of navigating.
-                        if(WebViewRenderer.WebView?.Url.StartsWith(p.Data["redirectUrl"].ToString()) ?? false)
+                        // If the current page's address is the link, or the link plus a query string
+                        // or fragment, the page reloads in place; any other page, a sub-page of the
+                        // link among them, navigates to the link.
+                        if(WebViewRenderer.WebView?.Url is string current && Regex.IsMatch(current, "^" + Regex.Escape(p.Data["redirectUrl"].ToString()) + "([?&#]|$)"))
                         {
                             WebViewRenderer.WebView?.Reload();
                         }

@@ -100,12 +100,12 @@ public class JobTests
     }
 
     [Theory]
-    [InlineData("18fe34a1b2c3", "3M67OYTRYM")]
-    [InlineData("a4cf12000001", "UXHBGAIBAE")]
-    public void SmartConfigPairingGivesTheDevicesSerialNumber(string mac, string serialNumber)
+    [InlineData("18fe34a1b2c3", "secret", "secret", "3M67OYTRYM")]
+    [InlineData("a4cf12000001", "my pass!", "my%20pass%21", "UXHBGAIBAE")]
+    public void SmartConfigPairingGivesTheDevicesSerialNumber(string mac, string password, string pagePassword, string serialNumber)
     {
-        var phone = Launch(phone => { phone.EsptouchDevice = mac; phone.Granted.Add(Android.Manifest.Permission.AccessFineLocation); });
-        phone.Type("https://portal.example/smart-config-waiting?ssid=HomeNet&password=secret");
+        var phone = Launch(phone => { phone.EsptouchDevice = mac; phone.WifiPassword = password; phone.Granted.Add(Android.Manifest.Permission.AccessFineLocation); });
+        phone.Type("https://portal.example/smart-config-waiting?ssid=HomeNet&password=" + pagePassword);
         Expect(phone, "webview: https://portal.example/smart-config-response?status=success&serial_number=" + serialNumber);
     }
 
@@ -192,7 +192,7 @@ public class JobTests
         Expect(phone, "firebase: subscribed news", "firebase: subscribed alerts");
         phone.Type("https://portal.example/firebase/subcribe-to-topic?topic=Offers");
         phone.Type("https://portal.example/firebase/unsubcribe-from-topic?topic=news");
-        Expect(phone, "firebase: subscribed offers", "firebase: unsubscribed news");
+        Expect(phone, "firebase: subscribed Offers", "firebase: unsubscribed news");
         Assert.Equal(3, Count(phone, line => line.StartsWith("firebase: subscribed")));
     }
 
@@ -204,9 +204,15 @@ public class JobTests
         Expect(phone, $"notification: channel DefaultChannel, icon {Resource.Drawable.icon}, colour 0,0,0, \"Door\", \"Opened\"");
         phone.Type("tap");
         Expect(phone, "webview: https://portal.example/devices");
-        phone.Type("push title=Again&redirectUrl=https://portal.example/dev");
+        phone.Type("https://portal.example/devices?id=5");
+        phone.Type("push title=Again&redirectUrl=https://portal.example/devices");
         phone.Type("tap");
-        Expect(phone, "webview: reload https://portal.example/devices");
+        Expect(phone, "webview: reload https://portal.example/devices?id=5");
+        // A sub-page of the link is another page: the tap shows the link itself.
+        phone.Type("https://portal.example/devices/5");
+        phone.Type("push title=Again&redirectUrl=https://portal.example/devices");
+        phone.Type("tap");
+        Assert.Equal(2, Count(phone, line => line == "webview: https://portal.example/devices"));
     }
 
     [Fact]
