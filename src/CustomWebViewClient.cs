@@ -65,12 +65,12 @@ namespace Ixlerex.Droid
                                     }
                                 }
                             }
-                            catch (AggregateException myexc)
+                            catch (AggregateException aggregateException)
                             {
                                 Android.Gms.Common.Apis.ApiException exc = null;
-                                if (myexc.InnerExceptions?.Count > 0 && myexc.InnerExceptions.First() is Android.Gms.Common.Apis.ApiException)
+                                if (aggregateException.InnerExceptions?.Count > 0 && aggregateException.InnerExceptions.First() is Android.Gms.Common.Apis.ApiException)
                                 {
-                                    exc = myexc.InnerExceptions.First() as Android.Gms.Common.Apis.ApiException;
+                                    exc = aggregateException.InnerExceptions.First() as Android.Gms.Common.Apis.ApiException;
                                     if (exc.StatusCode == Android.Gms.Common.Apis.CommonStatusCodes.ResolutionRequired)
                                     {
                                         try
@@ -107,25 +107,25 @@ namespace Ixlerex.Droid
 
                 System.Threading.Tasks.Task.Run(() =>
                 {
-                    IEsptouchResult esptouchReult = null;
-                    string s_n = string.Empty;
+                    IEsptouchResult esptouchResult = null;
+                    string serialNumber = string.Empty;
                     try
                     {
                         var esptouchTask = new EsptouchTask(ssid, bssid, password, view.Context);
-                        esptouchReult = esptouchTask.ExecuteForResult();
-                        var b1 = Convert.ToByte(esptouchReult.Bssid.Substring(0, 2), 16);
-                        var b2 = Convert.ToByte(esptouchReult.Bssid.Substring(2, 2), 16);
-                        var b3 = Convert.ToByte(esptouchReult.Bssid.Substring(4, 2), 16);
-                        var b4 = Convert.ToByte(esptouchReult.Bssid.Substring(6, 2), 16);
-                        var b5 = Convert.ToByte(esptouchReult.Bssid.Substring(8, 2), 16);
-                        var b6 = Convert.ToByte(esptouchReult.Bssid.Substring(10, 2), 16);
-                        s_n = ToBase32String(new byte[] { (byte)(b6 ^ b1), (byte)(b6 ^ b2), (byte)(b6 ^ b3), (byte)(b6 ^ b4), (byte)(b6 ^ b5), b6 });
+                        esptouchResult = esptouchTask.ExecuteForResult();
+                        var b1 = Convert.ToByte(esptouchResult.Bssid.Substring(0, 2), 16);
+                        var b2 = Convert.ToByte(esptouchResult.Bssid.Substring(2, 2), 16);
+                        var b3 = Convert.ToByte(esptouchResult.Bssid.Substring(4, 2), 16);
+                        var b4 = Convert.ToByte(esptouchResult.Bssid.Substring(6, 2), 16);
+                        var b5 = Convert.ToByte(esptouchResult.Bssid.Substring(8, 2), 16);
+                        var b6 = Convert.ToByte(esptouchResult.Bssid.Substring(10, 2), 16);
+                        serialNumber = ToBase32String(new byte[] { (byte)(b6 ^ b1), (byte)(b6 ^ b2), (byte)(b6 ^ b3), (byte)(b6 ^ b4), (byte)(b6 ^ b5), b6 });
                     }
-                    catch { s_n = string.Empty; }
+                    catch { serialNumber = string.Empty; }
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         var uri = new Uri(url);
-                        string newurl = uri.Scheme + "://" + uri.Host + "/smart-config-response?status=" + ((esptouchReult?.IsSuc ?? false) ? ("success&serial_number=" + s_n) : "fail");
+                        string newurl = uri.Scheme + "://" + uri.Host + "/smart-config-response?status=" + ((esptouchResult?.IsSuc ?? false) ? ("success&serial_number=" + serialNumber) : "fail");
                         formsWebView.Source = newurl;
                     });
                 });
@@ -247,7 +247,7 @@ namespace Ixlerex.Droid
                                 System.Threading.Thread.Sleep(200);
                             using (var client = new HttpClient(handler))
                             {
-                                var url_ = url.Substring(0, url.IndexOf("request-token")) + "set-token?UserID=" + userId +
+                                var setTokenUrl = url.Substring(0, url.IndexOf("request-token")) + "set-token?UserID=" + userId +
                                         "&FirebaseToken=" + CrossFirebasePushNotification.Current.Token +
                                         "&AccessToken=" + accessToken +
                                         "&DeviceType=android" +
@@ -258,7 +258,7 @@ namespace Ixlerex.Droid
                                         "&AccessToken=" + accessToken +
                                         "&DeviceType=android" +
                                         "&Brand=ixlerex")).Result.Content.ReadAsStringAsync().Result;
-                                url_.ToString();
+                                setTokenUrl.ToString();
                             }
                         }
                         catch (Exception exc)
@@ -339,11 +339,11 @@ namespace Ixlerex.Droid
                 auth.Completed += Auth_Completed;
                 auth.Error += Auth_Error;
 
-                var xyz = auth.GetUI(view.Context);
+                var authIntent = auth.GetUI(view.Context);
 
-                xyz.SetFlags(Android.Content.ActivityFlags.NoHistory);
-                xyz.AddFlags(Android.Content.ActivityFlags.ClearTop);
-                view.Context.StartActivity(xyz);
+                authIntent.SetFlags(Android.Content.ActivityFlags.NoHistory);
+                authIntent.AddFlags(Android.Content.ActivityFlags.ClearTop);
+                view.Context.StartActivity(authIntent);
 
                 return base.ShouldInterceptRequest(view, MyApp.url);
             }

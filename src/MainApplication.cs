@@ -19,7 +19,7 @@ namespace Ixlerex.Droid
     [Application(Label = "IXLEREX\nB Series", Icon = "@drawable/icon", Theme = "@style/MainTheme", UsesCleartextTraffic = true, Debuggable = false)]
 	public class MainApplication : Android.App.Application
 	{
-		public MainApplication(IntPtr handle, JniHandleOwnership transer) : base(handle, transer)
+		public MainApplication(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
 		{
 		}
         public override void OnCreate()
