@@ -253,12 +253,7 @@ namespace Ixlerex.Droid
                                         "&DeviceType=android" +
                                         "&Brand=ixlerex";
                                 var result = client
-                                    .SendAsync(new HttpRequestMessage(HttpMethod.Get, url.Substring(0, url.IndexOf("request-token")) + "set-token?UserID=" + userId +
-                                        "&FirebaseToken=" + CrossFirebasePushNotification.Current.Token +
-                                        "&AccessToken=" + accessToken +
-                                        "&DeviceType=android" +
-                                        "&Brand=ixlerex")).Result.Content.ReadAsStringAsync().Result;
-                                setTokenUrl.ToString();
+                                    .SendAsync(new HttpRequestMessage(HttpMethod.Get, setTokenUrl)).Result.Content.ReadAsStringAsync().Result;
                             }
                         }
                         catch (Exception exc)
@@ -279,7 +274,7 @@ namespace Ixlerex.Droid
                         while (string.IsNullOrWhiteSpace(CrossFirebasePushNotification.Current.Token))
                             System.Threading.Thread.Sleep(200);
 
-                        CrossFirebasePushNotification.Current.Subscribe(url.Substring(url.LastIndexOf("=") + 1).Split(','.ToString().ToCharArray(), StringSplitOptions.RemoveEmptyEntries));
+                        CrossFirebasePushNotification.Current.Subscribe(url.Substring(url.LastIndexOf("=") + 1).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
                     }
                     catch (Exception exc)
                     {
@@ -310,8 +305,7 @@ namespace Ixlerex.Droid
             {
                 try { Device.BeginInvokeOnMainThread(() => { formsWebView.Source = MyApp.url.Substring(0, MyApp.url.LastIndexOf("/") + 1) + "add-device?ma=true"; }); }
                 catch (Exception exc) { }
-                try { return null; }
-                catch { }
+                return null;
             }
             else if (url.StartsWith("https://accounts.google.com/o/oauth2/v2/"))
             {

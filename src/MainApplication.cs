@@ -59,7 +59,7 @@ namespace Ixlerex.Droid
                         else
                         {
                             WebViewRenderer.WebView?.LoadUrl(p.Data["redirectUrl"].ToString());
-                        };
+                        }
                     });
                 }
             };
